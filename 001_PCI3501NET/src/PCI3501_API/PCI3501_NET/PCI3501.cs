@@ -50,7 +50,7 @@ namespace PCI3501_NET
                 return null;
             }
 
-            if (index < 0 || index > numBoards)
+            if (index < 0 || index >= numBoards)
             {
                 Console.WriteLine("index not valid");
                 return null;

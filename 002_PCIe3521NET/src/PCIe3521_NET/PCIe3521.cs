@@ -70,7 +70,7 @@ namespace PCIe3521_NET
                 return null;
             }
             // Check board index
-            if (index < 0 || index > boardNb)
+            if (index < 0 || index >= boardNb)
             {
                 Console.WriteLine("index not valid");
                 return null;

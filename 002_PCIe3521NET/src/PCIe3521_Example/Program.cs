@@ -64,6 +64,8 @@ namespace PCIe3521_Example
             Console.WriteLine("StopTimer(0): " + board.StopTimer(0));
             Console.WriteLine("ResetBoardIntRoutine: " + board.ResetBoardIntRoutine());
             Console.WriteLine("Timer events: " + timerEvents + ", interrupt mask 0x" + interruptMask.ToString("X"));
+            board.Dispose();
+            Console.WriteLine("Disposed; board 0 opens again: " + (PCIe3521.OpenBoard(0) != null));
             return 0;
         }
     }

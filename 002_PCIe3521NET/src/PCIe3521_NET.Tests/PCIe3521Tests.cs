@@ -59,11 +59,24 @@ namespace PCIe3521_NET.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         static IntPtr OpenAndForget()
         {
-            PCIe3521 board = PCIe3521.OpenBoard(0);
-            IntPtr handle = (IntPtr)typeof(PCIe3521).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(board);
+            IntPtr handle = HandleOf(PCIe3521.OpenBoard(0));
             Assert.Equal(0, DllImport.i_PCIe3521_SetDigitalOutputMemoryOn(handle));
             return handle;
+        }
+
+        static IntPtr HandleOf(PCIe3521 board)
+        {
+            return (IntPtr)typeof(PCIe3521).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(board);
+        }
+
+        [Fact]
+        public void DisposeClosesTheBoardAtOnce()
+        {
+            PCIe3521 board = PCIe3521.OpenBoard(0);
+            IntPtr handle = HandleOf(board);
+            board.Dispose();
+            Assert.NotEqual(0, DllImport.i_PCIe3521_SetDigitalOutputMemoryOn(handle));
         }
 
         [Fact]

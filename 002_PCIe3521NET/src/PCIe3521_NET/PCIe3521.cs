@@ -2,7 +2,7 @@ using System;
 
 namespace PCIe3521_NET
 {
-    public class PCIe3521
+    public class PCIe3521 : IDisposable
     {
         #region -----Attributes-----
 
@@ -48,6 +48,17 @@ namespace PCIe3521_NET
             DllImport.i_PCIe3521_CloseBoard(this.handle);
             this.index = -1;
             this.handle = IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// Close the board, with its interrupt routine, at once instead of at the destructor
+        /// </summary>
+        public void Dispose()
+        {
+            DllImport.i_PCIe3521_CloseBoard(this.handle);
+            this.index = -1;
+            this.handle = IntPtr.Zero;
+            GC.SuppressFinalize(this);
         }
 
         #endregion // Constructors & destructor

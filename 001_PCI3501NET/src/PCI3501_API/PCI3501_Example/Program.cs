@@ -63,6 +63,8 @@ namespace PCI3501_Example
             Console.WriteLine("StopTimerWatchdog: " + board.StopTimerWatchdog());
             Console.WriteLine("ResetBoardIntRoutine: " + board.ResetBoardIntRoutine());
             Console.WriteLine("Events: timer/watchdog " + timerWatchdogEvents + ", PLD FIFO overflow " + pldFifoOverflowEvents);
+            board.Dispose();
+            Console.WriteLine("Disposed; board 0 opens again: " + (PCI3501.OpenBoard(0) != null));
             return 0;
         }
     }

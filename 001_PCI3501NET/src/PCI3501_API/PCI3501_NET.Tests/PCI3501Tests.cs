@@ -62,11 +62,29 @@ namespace PCI3501_NET.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         static IntPtr OpenAndForget()
         {
-            PCI3501 board = PCI3501.OpenBoard(0);
-            IntPtr handle = (IntPtr)typeof(PCI3501).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(board);
+            IntPtr handle = HandleOf(PCI3501.OpenBoard(0));
             Assert.Equal(0, DllImport.i_PCI3501_SetDigitalOutputMemoryOn(handle));
             return handle;
+        }
+
+        static IntPtr HandleOf(PCI3501 board)
+        {
+            return (IntPtr)typeof(PCI3501).GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(board);
+        }
+
+        [Fact]
+        public void DisposeClosesTheBoardAndItsRoutineAtOnce()
+        {
+            PCI3501 board = PCI3501.OpenBoard(0);
+            int pldFifoOverflowEvents = 0;
+            board.PldFifoOverflowEventReceived += source => pldFifoOverflowEvents++;
+            Assert.Equal(0, board.SetBoardIntRoutine());
+            IntPtr handle = HandleOf(board);
+            board.Dispose();
+            stub_PCI3501_RaiseInterrupt(0, 0, 0x10);
+            Assert.Equal(0, pldFifoOverflowEvents);
+            Assert.NotEqual(0, DllImport.i_PCI3501_SetDigitalOutputMemoryOn(handle));
         }
 
         [Fact]

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace PCI3501_NET
 {
-    public class PCI3501
+    public class PCI3501 : IDisposable
     {
         int index;
         IntPtr handle;
@@ -37,6 +37,18 @@ namespace PCI3501_NET
 
             index = -1;
             handle = IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// This function closes the board, with its interrupt routine, at once instead of at the finalizer
+        /// </summary>
+        public void Dispose()
+        {
+            DllImport.i_PCI3501_CloseBoard(handle);
+
+            index = -1;
+            handle = IntPtr.Zero;
+            GC.SuppressFinalize(this);
         }
 
         public static PCI3501 OpenBoard(int index)

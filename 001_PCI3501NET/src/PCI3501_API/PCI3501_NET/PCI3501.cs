@@ -54,7 +54,7 @@ namespace PCI3501_NET
         public static PCI3501 OpenBoard(int index)
         {
             int numBoards = 0;
-            IntPtr ptrBoardIndex = IntPtr.Zero;
+            IntPtr deviceHandle = IntPtr.Zero;
 
             if ((numBoards = GetBoardNumber()) == -1)
             {
@@ -68,7 +68,7 @@ namespace PCI3501_NET
                 return null;
             }
 
-            if (DllImport.i_PCI3501_OpenBoardViaIndex((byte)index, ref ptrBoardIndex) != 0)
+            if (DllImport.i_PCI3501_OpenBoardViaIndex((byte)index, ref deviceHandle) != 0)
             {
                 Console.WriteLine("i_PCI3501_OpenBoardViaIndex failed");
                 return null;
@@ -77,7 +77,7 @@ namespace PCI3501_NET
             return new PCI3501
             {
                 index = index,
-                handle = ptrBoardIndex
+                handle = deviceHandle
             };
         }
 

@@ -112,7 +112,7 @@ namespace PCIe3521_NET
             {
                 return -1;
             }
-            return (Int32)boardNb;
+            return boardNb;
         }
 
         private void InterruptFunction(IntPtr handle, byte overflow, UInt32 source, UInt32 mask,
